@@ -11,9 +11,8 @@ public partial class App : Application
 {
     private async void OnStartup(object sender, StartupEventArgs e)
     {
-        var settings = JsonSerializer.Deserialize<LauncherSettings>(
-            File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.json")))!;
-        var viewModel = new MainViewModel(settings);
+        var viewModel = new MainViewModel(JsonSerializer.Deserialize<LauncherSettings>(
+            File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.json")))!);
         new MainWindow { DataContext = viewModel }.Show();
         await viewModel.TryRestoreSessionAsync();
     }

@@ -15,21 +15,25 @@ public class BuildSyncService
 
     public async Task SyncAsync(string gameDir, ManifestDataDto manifest)
     {
-        foreach (var file in manifest.Files ?? new())
+        foreach (var file in manifest.Files ?? [])
         {
             var path = Path.Combine(gameDir, file.Path);
             if (File.Exists(path) && IsSha1(await File.ReadAllBytesAsync(path), file.Sha1))
                 continue;
 
             ProgressChanged?.Invoke(this, "Загрузка " + file.Path);
-            var data = await Http.GetByteArrayAsync(file.Url);
-            if (!IsSha1(data, file.Sha1))
-                throw new InvalidDataException($"Контрольная сумма не совпадает: {file.Path}");
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            await File.WriteAllBytesAsync(path, data);
+            await DownloadAsync(file.Url, path, file.Sha1);
         }
     }
 
-    private static bool IsSha1(byte[] data, string sha1) =>
-        Convert.ToHexString(SHA1.HashData(data)).Equals(sha1, StringComparison.OrdinalIgnoreCase);
+    internal static async Task DownloadAsync(string url, string path, string? sha1 = null)
+    {
+        var data = await Http.GetByteArrayAsync(url);
+        if (sha1 != null && !IsSha1(data, sha1))
+            throw new InvalidDataException("Неверный SHA-1: " + url);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        await File.WriteAllBytesAsync(path, data);
+    }
+
+    private static bool IsSha1(byte[] data, string sha1) => Convert.ToHexStringLower(SHA1.HashData(data)) == sha1;
 }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text.Json;
+using RenleTec.Launcher.App.Models;
 
 namespace RenleTec.Launcher.App.Services;
 
@@ -11,15 +12,33 @@ public static class LauncherPaths
 
     public static string ServerDir(string slug) => Path.Combine(Root, "servers", slug);
 
-    internal static T? ReadJson<T>(string name)
-    {
-        var path = Path.Combine(Root, name);
-        return File.Exists(path) ? JsonSerializer.Deserialize<T>(File.ReadAllText(path)) : default;
-    }
+    internal static T? ReadJson<T>(string name) =>
+        File.Exists(Path.Combine(Root, name)) ? JsonSerializer.Deserialize<T>(File.ReadAllText(Path.Combine(Root, name))) : default;
 
-    internal static void WriteJson(string name, object value)
-    {
-        Directory.CreateDirectory(Root);
-        File.WriteAllText(Path.Combine(Root, name), JsonSerializer.Serialize(value));
-    }
+    internal static void WriteJson(string name, object value) =>
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Root).FullName, name), JsonSerializer.Serialize(value));
+}
+
+public static class TokenStorage
+{
+    public static StoredTokens? Load() => LauncherPaths.ReadJson<StoredTokens>("tokens.json");
+
+    public static void Save(StoredTokens tokens) => LauncherPaths.WriteJson("tokens.json", tokens);
+
+    public static void Clear() => File.Delete(Path.Combine(LauncherPaths.Root, "tokens.json"));
+}
+
+public static class UserPreferencesStore
+{
+    public static UserPreferences Load(LauncherSettings settings) =>
+        LauncherPaths.ReadJson<UserPreferences>("preferences.json") ?? new UserPreferences { RamMb = settings.DefaultRamMb };
+
+    public static void Save(UserPreferences preferences) => LauncherPaths.WriteJson("preferences.json", preferences);
+}
+
+public static class ClientLockConfigWriter
+{
+    public static void Write(string gameDir, string host, int port, string title, string message) => File.WriteAllText(
+        Path.Combine(Directory.CreateDirectory(Path.Combine(gameDir, "config")).FullName, "renletec-lock.json"),
+        JsonSerializer.Serialize(new { host, port, title, message }));
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net.Http;
 using System.Threading.Tasks;
 using RenleTec.Launcher.App.Models;
 
@@ -14,8 +13,7 @@ public class LauncherUpdateService
         try
         {
             var path = Path.Combine(Path.GetTempPath(), Path.GetFileName(new Uri(release.Url).LocalPath));
-            using var http = new HttpClient();
-            await File.WriteAllBytesAsync(path, await http.GetByteArrayAsync(release.Url));
+            await BuildSyncService.DownloadAsync(release.Url, path);
             Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
             return (true, path);
         }

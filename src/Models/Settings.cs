@@ -7,3 +7,14 @@ public class LauncherSettings
     public int DefaultRamMb { get; set; }
     public string DefaultMcVersion { get; set; } = "";
 }
+
+public class StoredTokens
+{
+    public string? AccessToken { get; set; }
+    public string? RefreshToken { get; set; }
+}
+
+public class UserPreferences
+{
+    public int RamMb { get; set; }
+}

@@ -1,6 +1,0 @@
-namespace RenleTec.Launcher.App.Models;
-
-public class UserPreferences
-{
-    public int RamMb { get; set; }
-}
