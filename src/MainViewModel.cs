@@ -272,7 +272,7 @@ public partial class MainViewModel : ObservableObject
 
             var minRam = manifest.Java?.MinRamMb ?? _settings.DefaultRamMb;
             var maxRam = manifest.Java?.MaxRamMb ?? Math.Max(minRam, _settings.DefaultRamMb);
-            RamMb = Math.Clamp(RamMb, minRam, maxRam);
+            RamMb = Math.Clamp(RamMb, Math.Min(minRam, maxRam), maxRam);
 
             StatusMessage = $"Сервер {SelectedServer.Title} готов. Нажмите «Подключиться».";
             ConnectButtonText = "Подключиться";
@@ -382,7 +382,6 @@ public partial class MainViewModel : ObservableObject
     private void OnGameProgress(object? sender, string msg)
     {
         StatusMessage = msg;
-        AppendLaunchLog(msg);
     }
 
     private void AppendLaunchLog(string line)

@@ -22,10 +22,10 @@ public class LauncherTests
 
     static MainViewModel NewViewModel() => new(new LauncherSettings { ApiBaseUrl = Api });
 
-    static async Task<MainViewModel> SignInAsync(string username, string password)
+    static async Task<MainViewModel> SignInAsync()
     {
         var vm = NewViewModel();
-        (vm.Username, vm.Password) = (username, password);
+        (vm.Username, vm.Password) = ("steve", "creeper");
         await vm.LoginCommand.ExecuteAsync(null);
         return vm;
     }
@@ -33,14 +33,14 @@ public class LauncherTests
     [Fact]
     public async Task SignInLoadsServersInTitleOrder()
     {
-        var vm = await SignInAsync("steve", "creeper");
+        var vm = await SignInAsync();
         Assert.Equal(["Выживание", "Магия"], vm.Servers.Select(s => s.Title));
     }
 
     [Fact]
     public async Task RestoreRefreshesRefusedAccessToken()
     {
-        await SignInAsync("steve", "creeper");
+        await SignInAsync();
         var tokens = TokenStorage.Load()!;
         tokens.AccessToken = "refused";
         TokenStorage.Save(tokens);
@@ -53,7 +53,7 @@ public class LauncherTests
     [Fact]
     public async Task SignOutRevokesAndForgetsTokens()
     {
-        var vm = await SignInAsync("steve", "creeper");
+        var vm = await SignInAsync();
         var refresh = TokenStorage.Load()!.RefreshToken!;
         await vm.LogoutCommand.ExecuteAsync(null);
         Assert.Null(TokenStorage.Load());

@@ -88,7 +88,8 @@ public class GameLaunchService
         from version in versions
         from entry in Items(version["arguments"], kind)
         where entry is JsonValue || Allowed(entry)
-        select (string)(entry is JsonValue ? entry : entry["value"])!;
+        from value in entry is JsonValue ? [entry] : entry["value"] as IList<JsonNode?> ?? [entry["value"]]
+        select (string)value!;
 
     private static bool Allowed(JsonNode node)
     {
