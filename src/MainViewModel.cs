@@ -1,6 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -361,11 +362,11 @@ public partial class MainViewModel : ObservableObject
         }
 
         Servers.Clear();
-        foreach (var s in System.Linq.Enumerable.OrderBy(list, s => s.Title))
+        foreach (var s in list.OrderBy(s => s.Title))
             Servers.Add(s);
 
-        SelectedServer = System.Linq.Enumerable.FirstOrDefault(Servers, s => s.IsAvailable)
-                         ?? System.Linq.Enumerable.FirstOrDefault(Servers);
+        SelectedServer = Servers.FirstOrDefault(s => s.IsAvailable)
+                         ?? Servers.FirstOrDefault();
 
         StatusMessage = Servers.Count == 0
             ? "Нет доступных серверов."
