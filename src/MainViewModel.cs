@@ -52,9 +52,9 @@ public partial class MainViewModel : ObservableObject
         RamMb = UserPreferencesStore.Load(settings).RamMb;
 
         _game.ProgressChanged += (_, msg) =>
-            System.Windows.Application.Current?.Dispatcher.Invoke(() => AppendLaunchLog(msg));
+            Application.Current?.Dispatcher.Invoke(() => AppendLaunchLog(msg));
         _sync.ProgressChanged += (_, msg) =>
-            System.Windows.Application.Current?.Dispatcher.Invoke(() => AppendLaunchLog(msg));
+            Application.Current?.Dispatcher.Invoke(() => AppendLaunchLog(msg));
     }
 
     public async Task TryRestoreSessionAsync()
@@ -241,7 +241,7 @@ public partial class MainViewModel : ObservableObject
                 if (updateStarted)
                 {
                     StatusMessage = "Запущено обновление лаунчера. Он перезапустится автоматически.";
-                    System.Windows.Application.Current?.Shutdown();
+                    Application.Current?.Shutdown();
                     return;
                 }
 
@@ -390,6 +390,6 @@ public partial class MainViewModel : ObservableObject
         LogLines.Add(line);
         if (LogLines.Count > 200)
             LogLines.RemoveAt(0);
-        LaunchLog = string.Join(System.Environment.NewLine, LogLines);
+        LaunchLog = string.Join(Environment.NewLine, LogLines);
     }
 }
